@@ -6,22 +6,6 @@ using System.Text;
 using UnityEngine;
 
 /// <summary>
-/// Callbacks raised by LanteVioConnector for each command it parses from the simulator, plus TCP
-/// link state changes.
-/// </summary>
-public interface IDorvoRixMessageHandler
-{
-    void OnArmMessage(bool isArm);
-    void OnPlayerDataMessage(string handed, string clubType);
-    void OnShotCompleteMessage();
-    void OnDisconnectMessage();
-    void OnAckMessage(string received, string status);
-    void OnGetDeviceInfoMessage();
-    void OnTCPCOnnectionStateChanged(bool isConnected);
-}
-
-
-/// <summary>
 /// Bridges the local TCP link to the simulator: parses incoming JSON commands and fans them out to
 /// every registered handler in registration order.
 /// </summary>

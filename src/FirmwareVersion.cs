@@ -16,7 +16,6 @@ public class FirmwareVersion
     {
         MMI = mmi;
         LM = lm;
-        // Only major.minor are compared, so "1.6.0" already passes the "1.6.18" gate.
         UseValidFlag = CompareVersions(lm, "1.6.18") <= 0 ? true : false;
         UseSpinMode = false;
         UseClubState = CompareVersions(lm, "1.8.23") <= 0 ? true : false;
@@ -29,15 +28,15 @@ public class FirmwareVersion
     }
 
     /// <summary>
-    /// Compares only the first two numeric parts; missing parts count as 0. e.g. ("1.8.5","1.9")
-    /// gives 1. Non-numeric parts throw a FormatException.
+    /// Compares every numeric part; missing parts count as 0. e.g. ("1.8.5","1.9") gives 1, and
+    /// ("1.6.0","1.6.18") gives 1. Non-numeric parts throw a FormatException.
     /// </summary>
     public static int CompareVersions(string current, string requird)
     {
         string[] currentSplit = current.Split('.');
         string[] requiredSplit = requird.Split('.');
 
-        for (int i = 0; i < 2; i++)
+        for (int i = 0; i < System.Math.Max(currentSplit.Length, requiredSplit.Length); i++)
         {
             int cur = i < currentSplit.Length ? int.Parse(currentSplit[i]) : 0;
             int req = i < requiredSplit.Length ? int.Parse(requiredSplit[i]) : 0;

@@ -14,6 +14,7 @@ public class ShotGenerator : MonoBehaviour, IGSProMessageHandler
     private GSProConnector _Connector;
     void Awake()
     {
+        _Connector.AddHandler(this);
     }
 
     public void RandomShot()

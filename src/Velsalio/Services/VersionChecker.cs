@@ -68,8 +68,7 @@ namespace Velsalio.Services
 
             if (NeedUpdate(clientVersion, serverVersion))
             {
-                // The shown version is the client version, not the server version.
-                UpdateVersionText($"The new version available!!   v{clientVersion}", true);
+                UpdateVersionText($"The new version available!!   v{serverVersion}", true);
             }
             else
             {

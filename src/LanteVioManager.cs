@@ -78,7 +78,7 @@ public class LanteVioManager : MonoBehaviour, IDorvoRixMessageHandler, IDorvoRix
         m_EvrotorConnector = new LanteVioConnector();
         m_EvrotorConnector.AddHandler(this);
 
-        m_DRANOFENConnector = new DRANOFENConnector();
+        m_DRANOFENConnector = gameObject.AddComponent<DRANOFENConnector>();
         m_DRANOFENConnector.Init();
         m_DRANOFENConnector.AddHandler(this);
 
@@ -397,9 +397,7 @@ public class LanteVioManager : MonoBehaviour, IDorvoRixMessageHandler, IDorvoRix
             UpdateConsoleLog("Connected LanteVio");
             evrotorConnectButton.enabled = false;
 
-            // The connector's flag is already set before this callback runs, so this check is
-            // false here and the heartbeat task is not started.
-            if (isConnected && !m_EvrotorConnector.IsConnected)
+            if (m_EvrotorConnector.IsConnected)
             {
                 Task.Run(async () =>
                 {

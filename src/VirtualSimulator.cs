@@ -331,7 +331,7 @@ public class VirtualSimulatorManager : MonoBehaviour, IDorvoRixBLEMessageHandler
     {
         _connectStateDotImage.color = isConnected ? Color.green : Color.red;
 
-        if (isConnected && !_connector.IsConnected)
+        if (isConnected)
         {
             // Task.Run runs this loop on a thread-pool thread, not on Unity's main thread. It
             // sends a HeartBeat every 10 s while the connector reports a connection.

@@ -388,7 +388,7 @@ namespace Velsalio.Services
 
         void SendCommand(byte[] cmd)
         {
-            m_Queue.Enqueue(cmd);
+            m_Queue.Enqueue((byte[])cmd.Clone());
         }
 
         #endregion

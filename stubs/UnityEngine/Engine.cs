@@ -140,7 +140,10 @@ namespace UnityEngine
 
         internal static bool IsKeyDown(KeyCode key) => s_Down.Contains(key);
 
-        internal static GameObject[] Objects() => s_Objects.Where(o => !o.destroyed).ToArray();
+        /// <summary>
+        /// The objects of the loaded scenes, active or not.
+        /// </summary>
+        public static GameObject[] Objects() => s_Objects.Where(o => !o.destroyed).ToArray();
 
         internal static IEnumerable<Component> LiveComponents() =>
             Objects().Where(o => o.active).SelectMany(o => o.components.ToArray())

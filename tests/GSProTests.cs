@@ -320,9 +320,10 @@ public class GSProTests
         using var app = new App("GSPro");
         app.Until(IsGSProConnected, what: "GSPro connected");
         var message = new GSProShotMessage(Object.FindObjectOfType<GSProConnector>(), new GSPro.BalllData { Speed = 100 }, 7);
+        var watch = System.Diagnostics.Stopwatch.StartNew();
         message.Send();
-        app.Frames(1.1);
-        Assert.Equal(3, gspro.Received.Count(m => (int)m["ShotNumber"] == 7));
+        app.Until(() => gspro.Received.Count(m => (int)m["ShotNumber"] == 7) == 3, 3, "two resends");
+        Assert.InRange(watch.Elapsed.TotalSeconds, 0.85, 3);
         gspro.Send("{\"Code\":200,\"Message\":\"Ball Data received\"}");
         app.Frames(0.3);
         int sent = gspro.Received.Length;

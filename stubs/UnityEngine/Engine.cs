@@ -28,7 +28,7 @@ namespace UnityEngine
         static readonly HashSet<KeyCode> s_Pressed = new HashSet<KeyCode>();
         static readonly HashSet<KeyCode> s_Down = new HashSet<KeyCode>();
         static readonly Stopwatch s_Clock = new Stopwatch();
-        static readonly MainThreadContext s_Context = new MainThreadContext();
+        static MainThreadContext s_Context = new MainThreadContext();
         static string s_Building;
         static List<Component> s_Deferred;
         static int s_Frame;
@@ -39,7 +39,7 @@ namespace UnityEngine
 
         /// <summary>
         /// Starts the engine afresh, with the log and PlayerPrefs in persistentDataPath, and loads
-        /// the first scene.
+        /// the first scene. What an earlier start's awaits post no longer runs.
         /// </summary>
         public static void Start(string firstScene, string persistentDataPath, string version)
         {
@@ -47,7 +47,7 @@ namespace UnityEngine
             s_Scenes.Clear();
             s_Coroutines.Clear();
             s_SceneQueue.Clear();
-            s_Context.Clear();
+            s_Context = new MainThreadContext();
             Directory.CreateDirectory(persistentDataPath);
             Application.persistentDataPath = persistentDataPath;
             Application.version = version;

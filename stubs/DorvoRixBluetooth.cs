@@ -17,12 +17,12 @@ public static class DorvoRixBluetooth
     const string k_NotifyUUID = "86602102-6b7e-439a-bdd1-489a3213e9bb";
     const string k_VersionUUID = "86602003-6b7e-439a-bdd1-489a3213e9bb";
     const string k_SerialUUID = "86602001-6b7e-439a-bdd1-489a3213e9bb";
+    const string k_DeviceAddress = "C4:DE:E2:10:20:30";
 
     /// <summary>
     /// The device's advertised name; null means no device is powered on.
     /// </summary>
     public static string DeviceName { get; set; } = "DorvoRix-LM";
-    public static string DeviceAddress { get; set; } = "C4:DE:E2:10:20:30";
     public static string MMIVersion { get; set; } = "1.2.0";
     public static string LMVersion { get; set; } = "1.8.30";
     public static string OSVersion { get; set; } = "1.1";
@@ -68,7 +68,7 @@ public static class DorvoRixBluetooth
             string name = DeviceName;
             if (s_Scanning && name != null)
             {
-                s_ScanResult?.Invoke(DeviceAddress, DeviceAddress.Length, name, name.Length, -58);
+                s_ScanResult?.Invoke(k_DeviceAddress, k_DeviceAddress.Length, name, name.Length, -58);
             }
         });
     }

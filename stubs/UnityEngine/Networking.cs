@@ -81,7 +81,6 @@ namespace UnityEngine.Networking
         public string url { get; }
         public Result result { get; private set; }
         public string error { get; private set; }
-        public long responseCode { get; private set; }
         public DownloadHandler downloadHandler { get; set; }
 
         public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, HttpMethod.Get, null);
@@ -117,11 +116,10 @@ namespace UnityEngine.Networking
                 using (var request = new HttpRequestMessage(m_Method, url) { Content = m_Content })
                 using (var response = await s_Client.SendAsync(request))
                 {
-                    responseCode = (long)response.StatusCode;
                     downloadHandler.data = await response.Content.ReadAsByteArrayAsync();
                     if (!response.IsSuccessStatusCode)
                     {
-                        error = $"HTTP/1.1 {responseCode} {response.ReasonPhrase}";
+                        error = $"HTTP/1.1 {(int)response.StatusCode} {response.ReasonPhrase}";
                         result = Result.ProtocolError;
                         return;
                     }

@@ -50,7 +50,6 @@ namespace UnityEngine
 
         public GameObject gameObject => this;
         public bool activeSelf => active;
-        public bool activeInHierarchy => active && !destroyed;
 
         public void SetActive(bool value)
         {

@@ -182,7 +182,7 @@ public class GSProTests
         using var gspro = ConnectGSPro(app);
         int mark = app.Mark();
         gspro.Send("{\"Code\":201,\"Message\":\"Player Info\",\"Player\":{\"Handed\":\"LH\",\"Club\":\"I7\",\"DistanceToTarget\":150}}");
-        app.Until(() => app.Writes(mark).Any(w => Regex.IsMatch(w, "^11-82-..-06-00-01")), what: "club command");
+        app.Until(() => app.Writes(mark).Any(w => Regex.IsMatch(w, "^11-82-..-07-00-01")), what: "club command");
         gspro.Send("{\"Code\":203,\"Message\":\"Round ended\"}");
         app.Until(() => app.Writes(mark).Any(w => Regex.IsMatch(w, "^11-81-..-00")), what: "stop detection");
         gspro.Send("{\"Code\":202,\"Message\":\"Ready\"}");
@@ -208,14 +208,14 @@ public class GSProTests
         app.Until(IsGSProConnected, what: "GSPro connected");
         int mark = app.Mark();
         gspro.Send("{\"Code\":201,\"Message\":\"Player Info\",\"Player\":{\"Handed\":\"RH\",\"Club\":\"I7\",\"DistanceToTarget\":150}}");
-        app.Until(() => app.Writes(mark).Any(w => Regex.IsMatch(w, "^11-82-..-06-00-00")), what: "real club");
+        app.Until(() => app.Writes(mark).Any(w => Regex.IsMatch(w, "^11-82-..-07-00-00")), what: "real club");
 
         app.Do("toggle _drirToggle on");
         Assert.Contains("Use swing stick for Driver/Wood/Hybrid/Iron/Wedge.", app.Console());
-        app.Until(() => app.Writes(mark).Any(w => Regex.IsMatch(w, "^11-82-..-06-06-00")), what: "swing stick");
+        app.Until(() => app.Writes(mark).Any(w => Regex.IsMatch(w, "^11-82-..-07-06-00")), what: "swing stick");
         app.Do("toggle _drirToggle off");
         Assert.Contains("Use club for Driver/Wood/Hybrid/Iron/Wedge.", app.Console());
-        app.Until(() => app.Writes(mark).Count(w => Regex.IsMatch(w, "^11-82-..-06-00-00")) == 2, what: "club again");
+        app.Until(() => app.Writes(mark).Count(w => Regex.IsMatch(w, "^11-82-..-07-00-00")) == 2, what: "club again");
     }
 
     [Fact]

@@ -80,7 +80,7 @@ public class LanteVioTests
             Assert.Matches("^11-81-..-01", writes[0]);
             Assert.Matches("^11-81-..-00", writes[1]);
             Assert.Single(writes, w => w.StartsWith("11-82"));
-            Assert.Matches("^11-82-..-06-00-01", writes[2]);
+            Assert.Matches("^11-82-..-07-00-01", writes[2]);
             Assert.Matches("^11-81-..-01", writes[3]);
         }
     }

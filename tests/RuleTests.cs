@@ -103,7 +103,7 @@ public class RuleTests
         }
         app.Until(() => app.Writes(mark).Count(w => w.StartsWith("11-82")) == 3, what: "three club commands");
         var clubs = app.Writes(mark).Where(w => w.StartsWith("11-82")).Select(w => Regex.Replace(w, "^11-82-..-", "")).ToArray();
-        Assert.Equal(new[] { "07-01-00-00-00-00", "04-02-00-00-00-00", "06-00-00-00-00-00" }, clubs);
+        Assert.Equal(new[] { "01-07-00-00-00-00", "02-02-00-00-00-00", "07-00-00-00-00-00" }, clubs);
     }
 
     sealed class CommandRecorder : IDorvoRixMessageHandler

@@ -1,8 +1,8 @@
 namespace Velsalio.Models
 {
     /// <summary>
-    /// A club as the launch monitor knows it: its type, its club number (num), and the selector to
-    /// send for a real club (realSel) or for a swing stick (virtualSel).
+    /// A club as the launch monitor knows it: its type, the selector to send for a swing stick
+    /// (virtualSel, 4-7) or for a real club (realSel, 0-3), and its club number (num).
     /// </summary>
     public class ClubInfo
     {
@@ -28,12 +28,12 @@ namespace Velsalio.Models
         public int realSel;
         public int virtualSel;
 
-        public ClubInfo(ClubType clubType, int num, int realSel, int virtualSel)
+        public ClubInfo(ClubType clubType, int virtualSel, int realSel, int num)
         {
             this.clubType = clubType;
-            this.num = num;
-            this.realSel = realSel;
             this.virtualSel = virtualSel;
+            this.realSel = realSel;
+            this.num = num;
         }
     }
 }

@@ -581,31 +581,32 @@ public class GSProManager : MonoBehaviour, IGSProMessageHandler, IDorvoRixBLEMes
     #endregion
 
     /// <summary>
-    /// Mirrors the selector around 3 (s becomes 6 - s, e.g. 5 becomes 1) to switch between real and
-    /// virtual selectors. After that, putter selectors 3 and 7 are swapped according to the PT
-    /// flag. The result is then sent to the device.
+    /// Mirrors the selector around 3 (s becomes 6 - s, e.g. 5 becomes 1) to switch between real
+    /// (0-2) and virtual (4-6) selectors, as the DR/IR flag asks. After that, the putter's real
+    /// selector 3 and virtual selector 7 are swapped according to the PT flag. The result is then
+    /// sent to the device.
     /// </summary>
     public void SetSwingStickMode(bool isSwingStickDRIR, bool isSwingStickPT)
     {
         m_IsSwingStickDRIR = isSwingStickDRIR;
         m_IsSwingStickPT = isSwingStickPT;
 
-        if (isSwingStickDRIR && m_ClubSel != 7)
+        if (isSwingStickDRIR && m_ClubSel < 3)
         {
             m_ClubSel -= (m_ClubSel - 3) * 2;
         }
-        else if (!isSwingStickDRIR && m_ClubSel != 3)
+        else if (!isSwingStickDRIR && m_ClubSel > 3 && m_ClubSel < 7)
         {
             m_ClubSel += ((3 - m_ClubSel) * 2);
         }
 
-        if (isSwingStickPT && m_ClubSel == 7)
-        {
-            m_ClubSel = 3;
-        }
-        else if (!isSwingStickPT && m_ClubSel == 3)
+        if (isSwingStickPT && m_ClubSel == 3)
         {
             m_ClubSel = 7;
+        }
+        else if (!isSwingStickPT && m_ClubSel == 7)
+        {
+            m_ClubSel = 3;
         }
 
         // If no club has been set yet, m_Handed and m_ClubNum are still -1 when sent.

@@ -207,15 +207,24 @@ public class GSProTests
         using var app = new App("GSPro");
         app.Until(IsGSProConnected, what: "GSPro connected");
         int mark = app.Mark();
-        gspro.Send("{\"Code\":201,\"Message\":\"Player Info\",\"Player\":{\"Handed\":\"RH\",\"Club\":\"I7\",\"DistanceToTarget\":150}}");
-        app.Until(() => app.Writes(mark).Any(w => Regex.IsMatch(w, "^11-82-..-07-00-00")), what: "real club");
-
-        app.Do("toggle _drirToggle on");
+        string[] Clubs() => app.Writes(mark).Where(w => w.StartsWith("11-82")).Select(w => w.Substring(9, 8)).ToArray();
+        // Club number, selector, hand: the putter's flag leaves a mirrored iron as it is, and DR/IR leaves the putter.
+        foreach (var step in new[] { "I7", "_drirToggle on", "_ptToggle on", "_drirToggle off", "PT", "_drirToggle on", "_drirToggle off", "_ptToggle off" })
+        {
+            int count = Clubs().Length;
+            if (step.StartsWith("_"))
+            {
+                app.Do("toggle " + step);
+            }
+            else
+            {
+                gspro.Send($"{{\"Code\":201,\"Message\":\"Player Info\",\"Player\":{{\"Handed\":\"RH\",\"Club\":\"{step}\",\"DistanceToTarget\":10}}}}");
+            }
+            app.Until(() => Clubs().Length == count + 1, what: step);
+        }
+        Assert.Equal(new[] { "07-00-00", "07-06-00", "07-06-00", "07-00-00", "01-07-00", "01-07-00", "01-07-00", "01-03-00" }, Clubs());
         Assert.Contains("Use swing stick for Driver/Wood/Hybrid/Iron/Wedge.", app.Console());
-        app.Until(() => app.Writes(mark).Any(w => Regex.IsMatch(w, "^11-82-..-07-06-00")), what: "swing stick");
-        app.Do("toggle _drirToggle off");
         Assert.Contains("Use club for Driver/Wood/Hybrid/Iron/Wedge.", app.Console());
-        app.Until(() => app.Writes(mark).Count(w => Regex.IsMatch(w, "^11-82-..-07-00-00")) == 2, what: "club again");
     }
 
     [Fact]

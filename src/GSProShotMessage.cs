@@ -80,6 +80,7 @@ public class GSProShotMessage : IGSProMessageHandler
             cancellationToken.ThrowIfCancellationRequested();
             await Task.Delay(150);
         }
+        cancellationToken.ThrowIfCancellationRequested();
         Debug.Log("[##] Couldn't get a ack message from GSPro. Retry send shot message!");
         Send();
     }

@@ -333,10 +333,16 @@ public class GSProTests
         message.Send();
         app.Until(() => gspro.Received.Count(m => (int)m["ShotNumber"] == 7) == 3, 3, "two resends");
         Assert.InRange(watch.Elapsed.TotalSeconds, 0.85, 3);
+        // The reply comes during the last of the three 150 ms waits after that send.
+        app.Frames(0.35);
+        int replied = app.Mark();
         gspro.Send("{\"Code\":200,\"Message\":\"Ball Data received\"}");
+        app.UntilLogged("OnResponseMessage::200", replied);
+        int retries = app.Log().Count(l => l.Contains("Couldn't get a ack"));
         app.Frames(0.3);
         int sent = gspro.Received.Length;
         app.Frames(1);
         Assert.Equal(sent, gspro.Received.Length);
+        Assert.Equal(retries, app.Log().Count(l => l.Contains("Couldn't get a ack")));
     }
 }

@@ -60,7 +60,10 @@ public class UserReportingManager : MonoBehaviour
             eventSystemObject.AddComponent<StandaloneInputModule>();
         }
 
-        userReportSubmitting = new UnityEvent();
+        if (userReportSubmitting == null)
+        {
+            userReportSubmitting = new UnityEvent();
+        }
 
         // Attach player logs
         string path = Path.Combine(Application.persistentDataPath, "Player.log");

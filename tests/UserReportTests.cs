@@ -1,7 +1,11 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
+using UnityEngine.Events;
 using Xunit;
 
 /// <summary>
@@ -12,6 +16,17 @@ public class UserReportTests
     static App OpenReport()
     {
         var app = new App("GSPro");
+        // The scene's saved submitting event, with a listener set in the inspector.
+        var builders = (Dictionary<string, Action>)typeof(Engine).GetField("s_Builders", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+        var build = builders["UserReporting"];
+        Engine.RegisterScene("UserReporting", () =>
+        {
+            build();
+            var submitting = new UnityEvent();
+            submitting.AddListener(() => Debug.Log("userReportSubmitting"));
+            typeof(UserReportingManager).GetField("userReportSubmitting", BindingFlags.Instance | BindingFlags.NonPublic)
+                .SetValue(App.Find<UserReportingManager>("UserReportingManager"), submitting);
+        });
         app.Do("click reportButton");
         app.Do("click reportButton");
         app.Until(() => GameObject.Find("UserReportingManager") != null, what: "report scene");
@@ -31,6 +46,7 @@ public class UserReportTests
         app.Do("type descriptionInput The shot went missing");
         app.Do("click submitButton");
         Assert.True(App.Object("successPopup").activeSelf);
+        Assert.Contains("userReportSubmitting", app.Log());
 
         var report = JObject.Parse(File.ReadAllText(Directory.GetFiles(ReportFolder(app)).Single()));
         Assert.Equal("golfer@example.com", (string)report["summary"]);
@@ -53,6 +69,7 @@ public class UserReportTests
         app.Frames(0.1);
         Assert.False(Directory.Exists(ReportFolder(app)));
         Assert.False(App.Object("successPopup").activeSelf);
+        Assert.DoesNotContain("userReportSubmitting", app.Log());
 
         app.Do("click cancelButton");
         app.Until(() => GameObject.Find("UserReportingManager") == null, what: "report scene closed");

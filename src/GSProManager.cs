@@ -359,12 +359,12 @@ public class GSProManager : MonoBehaviour, IGSProMessageHandler, IDorvoRixBLEMes
         m_IsRounding = true;
         if (!m_DRANOFENConnector.IsDetecting)
         {
-            // Detection starts after a 1 s delay on a worker thread, and only if the device is not
+            // Detection starts on the main thread after a 1 s delay, and only if the device is not
             // already detecting.
             Task.Run(async () =>
             {
                 await Task.Delay(1000);
-                m_DRANOFENConnector.Detect(1);
+                UnityMainThreadDispatcher.Instance().Enqueue(() => m_DRANOFENConnector.Detect(1));
             });
         }
     }

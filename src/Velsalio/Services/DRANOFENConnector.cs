@@ -755,8 +755,9 @@ namespace Velsalio.Services
 
             Debug.Log(m_FirmwareVersion.ToString());
 
-            // The guard keeps a second status loop from starting. The loop runs off the main
-            // thread and sends a status command every 4 s until disconnect.
+            // The guard keeps a second status loop from starting. The loop waits off the main
+            // thread and hands a status command to the main thread every 4 s until disconnect,
+            // since the command queue and the transaction id are used there.
             if (!m_bIsConnected)
             {
                 m_bIsConnected = true;
@@ -766,9 +767,12 @@ namespace Velsalio.Services
                     while (m_bIsConnected)
                     {
                         await Task.Delay(4000);
-                        _cmd_msg_status[0] = 0x83;
-                        _cmd_msg_status[1] = (byte)((_tx_id++) & 0xFF);
-                        SendCommand(_cmd_msg_status);
+                        UnityMainThreadDispatcher.Instance().Enqueue(() =>
+                        {
+                            _cmd_msg_status[0] = 0x83;
+                            _cmd_msg_status[1] = (byte)((_tx_id++) & 0xFF);
+                            SendCommand(_cmd_msg_status);
+                        });
                     }
 
                     Debug.Log("Stop Send Get Status");

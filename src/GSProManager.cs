@@ -179,13 +179,12 @@ public class GSProManager : MonoBehaviour, IGSProMessageHandler, IDorvoRixBLEMes
         UpdateConsoleLog("Connected bluetooth");
         if (m_GSProConnector.IsConnected)
         {
-            // Waits 8 s off the main thread, then sends an all-zero shot so the simulator sees the
-            // device once it has connected. Because this runs on a worker thread, it also bumps
-            // the shot number there.
+            // Waits 8 s off the main thread, then sends an all-zero shot from the main thread so
+            // the simulator sees the device once it has connected.
             Task.Run(async () =>
             {
                 await Task.Delay(8000);
-                OnShotData(0, 0, 0, 0, 0, 0, 0, false, false, false, false, false);
+                UnityMainThreadDispatcher.Instance().Enqueue(() => OnShotData(0, 0, 0, 0, 0, 0, 0, false, false, false, false, false));
             });
         }
     }

@@ -198,6 +198,11 @@ public class GSProTests
         app.UntilLogged("OnResponseMessage::501", replies);
         app.Frames(0.3);
         Assert.Equal(2, BallData(gspro).Length);
+
+        // The shot stopped detection; a new club restarts it 1.5 s later, though the round's end cancelled the last restart.
+        int club = app.Mark();
+        gspro.Send("{\"Code\":201,\"Message\":\"Player Info\",\"Player\":{\"Handed\":\"LH\",\"Club\":\"DR\",\"DistanceToTarget\":250}}");
+        app.Until(() => app.Writes(club).Any(w => Regex.IsMatch(w, "^11-81-..-01")), 3, "detection restarted");
     }
 
     [Fact]

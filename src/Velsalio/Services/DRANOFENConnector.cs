@@ -287,9 +287,13 @@ namespace Velsalio.Services
             m_bIsDetecting = (mode == 1);
             SendCommand(_cmd_msg_detect);
 
-            // Stopping detection also cancels any pending automatic restart scheduled by SetClub.
+            // Stopping detection also cancels any pending automatic restart scheduled by SetClub,
+            // and clears its handle so the next SetClub schedules one again.
             if (mode == 0 && m_DetectCheckCoroutine != null)
+            {
                 StopCoroutine(m_DetectCheckCoroutine);
+                m_DetectCheckCoroutine = null;
+            }
         }
 
         public void GetOSVersion()

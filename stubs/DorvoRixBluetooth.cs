@@ -1,8 +1,9 @@
 // Stand-in for DorvoRixBluetooth, the launch monitor's native Bluetooth plug-in, and for the
 // device behind it (not their code). While scanning it reports one device; connecting to that
 // name reports state 2 and disconnecting state 0. Reading 86602003-… gives the firmware versions
-// as {"mmi":…,"lm":…} and 86602001-… the serial number; a written OS-version command (0x92) is
-// answered on 86602102-… with the OS version. Other notifications are sent with Notify.
+// as {"mmi":…,"lm":…} (a null one left out) and 86602001-… the serial number; a written
+// OS-version command (0x92) is answered on 86602102-… with the OS version. Other notifications
+// are sent with Notify.
 // Callbacks come from a worker thread, as a plug-in's do.
 using System;
 using System.Text;
@@ -102,7 +103,7 @@ public static class DorvoRixBluetooth
     public static int _read(string uuid, int uuidLength, ref byte[] data, ref int length)
     {
         string value = !s_Connected ? null
-            : uuid == k_VersionUUID ? $"{{\"mmi\":\"{MMIVersion}\",\"lm\":\"{LMVersion}\"}}"
+            : uuid == k_VersionUUID ? "{" + (MMIVersion == null ? "" : $"\"mmi\":\"{MMIVersion}\",") + $"\"lm\":\"{LMVersion}\"}}"
             : uuid == k_SerialUUID ? SerialNumber
             : null;
         if (value == null)

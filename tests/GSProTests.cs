@@ -110,6 +110,8 @@ public class GSProTests
     public void ConnectsReadsVersionsPollsStatusAndDisconnects()
     {
         using var app = new App("GSPro");
+        // This device reports no MMI version.
+        DorvoRixBluetooth.MMIVersion = null;
         int mark = app.Mark();
         var connector = app.ConnectLaunchMonitor();
         Assert.Equal("1.8.30", connector.FirmwareVersion.LM);

@@ -737,10 +737,10 @@ namespace Velsalio.Services
             } while (versionData == null);
 
             Dictionary<string, string> versionDic = JsonConvert.DeserializeObject<Dictionary<string, string>>(Encoding.Default.GetString(versionData));
-            if (versionDic.ContainsKey("mmi") && versionDic.ContainsKey("lm"))
-            {
-                m_FirmwareVersion = new FirmwareVersion(versionDic["mmi"], versionDic["lm"]);
-            }
+            // A version the device leaves out counts as 0, the oldest firmware.
+            versionDic.TryGetValue("mmi", out string mmi);
+            versionDic.TryGetValue("lm", out string lm);
+            m_FirmwareVersion = new FirmwareVersion(mmi ?? "0", lm ?? "0");
 
             if (m_FirmwareVersion.UseClubState)
             {

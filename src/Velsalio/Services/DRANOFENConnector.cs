@@ -230,12 +230,13 @@ namespace Velsalio.Services
                 return;
             }
 
-            // Scanning is stopped before connecting, but m_bIsScanning stays set.
+            // Scanning is stopped before connecting.
             if (m_bIsScanning)
             {
                 try
                 {
                     DorvoRixBluetooth._stopScan();
+                    m_bIsScanning = false;
                 }
                 catch (Exception e)
                 {

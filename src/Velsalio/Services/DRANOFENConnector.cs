@@ -105,6 +105,8 @@ namespace Velsalio.Services
 
         void OnDisable()
         {
+            // Closing the plug-in ends the connection, and with it the status loop.
+            m_bIsConnected = false;
             try
             {
                 DorvoRixBluetooth._setScanResultHandler(null);

@@ -200,7 +200,7 @@ public class LanteVioManager : MonoBehaviour, IDorvoRixMessageHandler, IDorvoRix
         }
 
         _shotData.ClubData = new ClubData(
-            Mathf.Clamp(faceAngle, 0, 100),
+            Mathf.Clamp(faceAngle, -100, 100),
             Mathf.Clamp(attackAngle, -40, 40),
             Mathf.Clamp(path, -40, 40),
             Mathf.Clamp(dynamicLoft, 0, 90)

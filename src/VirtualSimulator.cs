@@ -428,7 +428,7 @@ public class VirtualSimulatorManager : MonoBehaviour, IDorvoRixBLEMessageHandler
         // Ranges are face 0..100, attack -40..40, path -40..40 and loft 0..90. Out-of-range values
         // are pinned, e.g. attack 55 becomes 40. The arguments go face, attack, path, loft, which
         // differs from this method's parameter order.
-        _shotData.ClubData = new ClubData(Mathf.Clamp(faceAngle, 0, 100), Mathf.Clamp(attackAngle, -40, 40), Mathf.Clamp(path, -40, 40), Mathf.Clamp(dynamicLoft, 0, 90));
+        _shotData.ClubData = new ClubData(Mathf.Clamp(faceAngle, -100, 100), Mathf.Clamp(attackAngle, -40, 40), Mathf.Clamp(path, -40, 40), Mathf.Clamp(dynamicLoft, 0, 90));
         // Ball and club data go out together as one message. The ball data is whatever OnShotData
         // stored last.
         string serializedJson = JsonConvert.SerializeObject(_shotData);

@@ -137,7 +137,7 @@ public class LanteVioTests
             var shot = simulator.Commands("SendShot")[0];
             Assert.Equal(new[] { 223.694f, 70f, 40f, 12000f, 90f, -2000f, 6000f },
                 new[] { "Speed", "LaunchAngle", "LaunchDirection", "TotalSpin", "SpinAxis", "BackSpin", "SideSpin" }.Select(k => (float)shot["BallData"][k]));
-            Assert.Equal(new[] { 0f, 40f, -40f, 90f },
+            Assert.Equal(new[] { -5f, 40f, -40f, 90f },
                 new[] { "FaceAngle", "AttackAngle", "Path", "DynamicLoft" }.Select(k => (float)shot["ClubData"][k]));
 
             simulator.Send("{\"Command\":\"Ack\",\"Received\":\"SendShot\",\"Status\":\"Error\"}");

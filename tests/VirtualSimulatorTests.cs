@@ -61,7 +61,7 @@ public class VirtualSimulatorTests
         var shot = simulator.Received[0];
         Assert.Equal(new[] { 223.694f, 12.5f, -40f, 3000f, 5f, 2950f, 6000f },
             new[] { "Speed", "LaunchAngle", "LaunchDirection", "TotalSpin", "SpinAxis", "BackSpin", "SideSpin" }.Select(k => (float)shot["BallData"][k]));
-        Assert.Equal(new[] { 0f, 40f, 2f, 14f }, new[] { "FaceAngle", "AttackAngle", "Path", "DynamicLoft" }.Select(k => (float)shot["ClubData"][k]));
+        Assert.Equal(new[] { -1f, 40f, 2f, 14f }, new[] { "FaceAngle", "AttackAngle", "Path", "DynamicLoft" }.Select(k => (float)shot["ClubData"][k]));
         Assert.Equal(new[] { "True", "False" }, simulator.Commands("DeviceStatus").Select(m => (string)m["Connected"]));
 
         app.Do("click _consoleClearButton");

@@ -33,7 +33,9 @@ public class SingletonMonoBehaviour<T> : MonoBehaviour where T : Component
     public virtual void Awake()
     {
         RemoveDuplicates();
-        if (gameObject != null)
+        // A duplicate's Destroy takes effect at the end of the frame, so only the kept instance
+        // goes on to OnAwake.
+        if (instance == this)
         {
             OnAwake();
         }

@@ -56,6 +56,8 @@ public class GSProTests
     public void AddressFieldsSetTheAddressAndFallBackOnABadValue()
     {
         using var app = new App("GSPro");
+        // Nothing listens on 921, and the failed connect is shown.
+        app.Until(() => app.Console().Contains("Disconnected from GSPro"), what: "failed connect");
         var connector = Object.FindObjectOfType<GSProConnector>();
         var firstField = App.Find<TMP_InputField>("_inputFields[0]");
         app.Do("type _inputFields[0] 10");

@@ -54,8 +54,8 @@ namespace Velsalio.Services
 
         /// <summary>
         /// Connects, notifies handlers, then reads until the peer closes or an IO error occurs.
-        /// Exceptions outside the inner IOException handler, including a bad host string, are
-        /// swallowed here.
+        /// Exceptions outside the inner IOException handler, including a failed connect or a bad
+        /// host string, are logged here and end in Disconnect, which tells the handlers.
         /// </summary>
         public static async Task StartClient(string host,int port)
         {
@@ -121,8 +121,10 @@ namespace Velsalio.Services
                     }
                 }
             }
-            catch
+            catch (Exception e)
             {
+                Debug.LogException(e);
+                Disconnect();
             }
         }
 

@@ -45,5 +45,6 @@ public class ServerLogger : MonoBehaviour
         {
             Debug.Log("serial number:" + uuid + " uses gspro");
         }
+        www.Dispose();
     }
 }

@@ -67,6 +67,8 @@ namespace Velsalio.Services
                 {
                     await m_Client.ConnectAsync(IPAddress.Parse(host), port);
 
+                    // Text left from a message cut off by an earlier connection's end is dropped.
+                    m_buffer.Clear();
                     m_Stream = m_Client.GetStream();
                     if (m_Handlers != null)
                     {

@@ -138,6 +138,7 @@ namespace Velsalio.Services
             if (m_Client != null)
                 m_Client.Close();
 
+            m_Stream = null;
             m_IsConnected = false;
             if (m_Handlers != null)
             {

@@ -425,7 +425,7 @@ public class VirtualSimulatorManager : MonoBehaviour, IDorvoRixBLEMessageHandler
         {
             return;
         }
-        // Ranges are face 0..100, attack -40..40, path -40..40 and loft 0..90. Out-of-range values
+        // Ranges are face -100..100, attack -40..40, path -40..40 and loft 0..90. Out-of-range values
         // are pinned, e.g. attack 55 becomes 40. The arguments go face, attack, path, loft, which
         // differs from this method's parameter order.
         _shotData.ClubData = new ClubData(Mathf.Clamp(faceAngle, -100, 100), Mathf.Clamp(attackAngle, -40, 40), Mathf.Clamp(path, -40, 40), Mathf.Clamp(dynamicLoft, 0, 90));

@@ -17,7 +17,7 @@ public class UserReportTests
     {
         var app = new App("GSPro");
         // The scene's saved submitting event, with a listener set in the inspector.
-        var builders = (Dictionary<string, Action>)typeof(Engine).GetField("s_Builders", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+        var builders = (Dictionary<string, Action>)App.GetStatic(typeof(Engine), "s_Builders");
         var build = builders["UserReporting"];
         Engine.RegisterScene("UserReporting", () =>
         {

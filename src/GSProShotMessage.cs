@@ -10,7 +10,7 @@ public class GSProShotMessage : IGSProMessageHandler
 {
     private GSPro.ShotData m_ShotData;
     private GSProConnector m_GSProConnector;
-    private CancellationTokenSource m_CanlleationToken = new CancellationTokenSource();
+    private CancellationTokenSource m_CancellationTokenSource = new CancellationTokenSource();
 
     public GSProShotMessage(GSProConnector connector, GSPro.BalllData ballData, int shotNumber)
     {
@@ -50,7 +50,7 @@ public class GSProShotMessage : IGSProMessageHandler
             m_GSProConnector.RemoveHandler(this);
             // Cancelling makes the pending wait throw on its next check, which ends the resend
             // loop.
-            m_CanlleationToken.Cancel();
+            m_CancellationTokenSource.Cancel();
         }
     }
 
@@ -70,7 +70,7 @@ public class GSProShotMessage : IGSProMessageHandler
             m_GSProConnector.SendMessage(m_ShotData);
         }
         // The returned task is not awaited, so the cancellation exception stays inside that task.
-        WaitForResponse(m_CanlleationToken.Token);
+        WaitForResponse(m_CancellationTokenSource.Token);
     }
 
     async Task WaitForResponse(CancellationToken cancellationToken)

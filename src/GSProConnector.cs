@@ -89,10 +89,10 @@ public class GSProConnector : MonoBehaviour, ISocketMessageHandler
 		{
 			// Dispatch codes: 200 is a result, 201 is player info (skipped when Player is null),
 			// 202 is ready, 203 is round ended. Any other code goes to OnResponseMessage.
-			var arealMessage = JsonConvert.DeserializeObject<GSPro.ResponseData>(message);
-			if (arealMessage != null)
+			var response = JsonConvert.DeserializeObject<GSPro.ResponseData>(message);
+			if (response != null)
 			{
-				switch (arealMessage.Code)
+				switch (response.Code)
 				{
 					// Result Message
 					case 200:
@@ -100,17 +100,17 @@ public class GSProConnector : MonoBehaviour, ISocketMessageHandler
 						{
 							for (int i = 0; i < m_Handlers.Count; i++)
 							{
-								m_Handlers[i].OnResponseMessage(200, arealMessage.Message);
+								m_Handlers[i].OnResponseMessage(200, response.Message);
 							}
 						}
 						break;
 					// Player Info
 					case 201:
-						if (arealMessage.Player != null && m_Handlers != null)
+						if (response.Player != null && m_Handlers != null)
 						{
 							for (int i = 0; i < m_Handlers.Count; i++)
 							{
-								m_Handlers[i].OnPlayerInfoMessage(arealMessage.Player);
+								m_Handlers[i].OnPlayerInfoMessage(response.Player);
 							}
 						}
 						
@@ -139,7 +139,7 @@ public class GSProConnector : MonoBehaviour, ISocketMessageHandler
 						{
 							for (int i = 0; i < m_Handlers.Count; i++)
 							{
-								m_Handlers[i].OnResponseMessage(arealMessage.Code, arealMessage.Message);
+								m_Handlers[i].OnResponseMessage(response.Code, response.Message);
 							}
 						}
 						break;

@@ -602,7 +602,7 @@ namespace Velsalio.Services
                 float speed, angle, dir;
                 float launchAzimuth = float.NaN, spinRate = float.NaN, backSpin = float.NaN, sideSpin = float.NaN;
                 bool isValidSpeed = true;
-                bool isValidAngle = true;
+                bool isValidLaunchAzimuth = true;
                 bool isValidSpinRate = true;
                 bool isValidBackSpin = true;
                 bool isValidSideSpin = true;
@@ -624,8 +624,8 @@ namespace Velsalio.Services
 
 
                 svalue = BitConverter.ToInt16(message, 10);
-                isValidAngle = svalue != short.MinValue;
-                launchAzimuth = (isValidAngle) ? svalue / 100.0f : 0;
+                isValidLaunchAzimuth = svalue != short.MinValue;
+                launchAzimuth = (isValidLaunchAzimuth) ? svalue / 100.0f : 0;
 
                 svalue = BitConverter.ToInt16(message, 12);
                 isValidBackSpin = svalue != short.MinValue;
@@ -639,7 +639,7 @@ namespace Velsalio.Services
                 {
                     for (int i = 0; i < m_Handlers.Count; i++)
                     {
-                        m_Handlers[i].OnShotData(speed, angle, dir, spinRate, launchAzimuth, backSpin, sideSpin, isValidSpeed, isValidSpinRate, isValidAngle, isValidBackSpin, isValidSideSpin);
+                        m_Handlers[i].OnShotData(speed, angle, dir, spinRate, launchAzimuth, backSpin, sideSpin, isValidSpeed, isValidSpinRate, isValidLaunchAzimuth, isValidBackSpin, isValidSideSpin);
                     }
                 }
             }
@@ -657,7 +657,7 @@ namespace Velsalio.Services
                 float speed, angle, dir;
                 float launchAzimuth = float.NaN, spinRate = float.NaN, backSpin = float.NaN, sideSpin = float.NaN;
                 bool isValidSpeed = true;
-                bool isValidAngle = true;
+                bool isValidLaunchAzimuth = true;
                 bool isValidSpinRate = true;
                 bool isValidBackSpin = true;
                 bool isValidSideSpin = true;
@@ -669,7 +669,7 @@ namespace Velsalio.Services
 
                 isValidSpeed = (valid_flag & 0x01) != 0;
                 isValidSpinRate = (valid_flag & 0x02) != 0;
-                isValidAngle = (valid_flag & 0x04) != 0;
+                isValidLaunchAzimuth = (valid_flag & 0x04) != 0;
                 isValidBackSpin = (valid_flag & 0x10) != 0;
                 isValidSideSpin = (valid_flag & 0x20) != 0;
 
@@ -700,7 +700,7 @@ namespace Velsalio.Services
                 {
                     for (int i = 0; i < m_Handlers.Count; i++)
                     {
-                        m_Handlers[i].OnShotData(speed, angle, dir, spinRate, launchAzimuth, backSpin, sideSpin, isValidSpeed, isValidSpinRate, isValidAngle, isValidBackSpin, isValidSideSpin);
+                        m_Handlers[i].OnShotData(speed, angle, dir, spinRate, launchAzimuth, backSpin, sideSpin, isValidSpeed, isValidSpinRate, isValidLaunchAzimuth, isValidBackSpin, isValidSideSpin);
                     }
                 }
             }

@@ -25,17 +25,17 @@ public class ShotGenerator : MonoBehaviour, IGSProMessageHandler
         float randS = UnityEngine.Random.Range(40, 60);
         float randA = UnityEngine.Random.Range(8f, 15f);
         float randD = UnityEngine.Random.Range(-5f, 5f);
-        float randTotal = UnityEngine.Random.Range(-15f, 15f);
+        float randAxis = UnityEngine.Random.Range(-15f, 15f);
         float randSR = UnityEngine.Random.Range(1000, 10000);
 
         float sB;
         float sS;
         
-        ConvertSpinData (randSR, randTotal, out sB, out sS);
+        ConvertSpinData (randSR, randAxis, out sB, out sS);
 
         _manager?.OnReadyData(1,1);
-        _manager?.OnShotData(randS, randA, randD, randSR, randTotal, sB, sS, true, true, true, true, true);
-        Debug.Log ($"speed:{randS}\nangle:{randA}\ndir:{randD}\nsrate:{randSR}\nsaxis:{randTotal}\nsback:{sB}\nsside:{sS}");
+        _manager?.OnShotData(randS, randA, randD, randSR, randAxis, sB, sS, true, true, true, true, true);
+        Debug.Log ($"speed:{randS}\nangle:{randA}\ndir:{randD}\nsrate:{randSR}\nsaxis:{randAxis}\nsback:{sB}\nsside:{sS}");
     }
 
     /// <summary>

@@ -16,9 +16,9 @@ public class FirmwareVersion
     {
         MMI = mmi;
         LM = lm;
-        UseValidFlag = CompareVersions(lm, "1.6.18") <= 0 ? true : false;
+        UseValidFlag = CompareVersions(lm, "1.6.18") <= 0;
         UseSpinMode = false;
-        UseClubState = CompareVersions(lm, "1.8.23") <= 0 ? true : false;
+        UseClubState = CompareVersions(lm, "1.8.23") <= 0;
     }
 
     public void SetOSVersion(string os)

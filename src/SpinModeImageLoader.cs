@@ -145,16 +145,16 @@ public class SpinModeImageLoader : MonoBehaviour
         
         // Setting isOn fires the listeners when the value changes. Restoring the mode therefore
         // also logs it and sends it to the connector.
-        var spinMode = PlayerPrefs.GetInt("SpinMode", (int) SpinMode.standard);
+        var spinMode = PlayerPrefs.GetInt("SpinMode", SpinMode.standard);
 
         // A stored value matching neither mode leaves the toggles as they are in the scene.
-        if (spinMode == (int) SpinMode.standard)
+        if (spinMode == SpinMode.standard)
         {
             _standardToggle.isOn = true;
             _advancedToggle.isOn = false;
             SetStandardImage();
         }
-        else if (spinMode == (int) SpinMode.advanced)
+        else if (spinMode == SpinMode.advanced)
         {
             _standardToggle.isOn = false;
             _advancedToggle.isOn = true;
@@ -166,7 +166,7 @@ public class SpinModeImageLoader : MonoBehaviour
     {
         // Any state other than standard on, including both toggles off, is saved as advanced.
         var useSpinMode = _standardToggle.isOn ? SpinMode.standard : SpinMode.advanced;
-        PlayerPrefs.SetInt("SpinMode", (int) useSpinMode);
+        PlayerPrefs.SetInt("SpinMode", useSpinMode);
     }
 
     public void SetStandardImage()

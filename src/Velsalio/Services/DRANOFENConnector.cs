@@ -578,7 +578,7 @@ namespace Velsalio.Services
                                 }
                                 else if (msg[0] == 0x10)
                                 {
-                                    string version = $"{(int)msg[2]}.{(int)msg[3]}";
+                                    string version = $"{msg[2]}.{msg[3]}";
                                     m_FirmwareVersion.SetOSVersion(version);
                                 }
                                 break;

@@ -284,8 +284,7 @@ public class LanteVioManager : MonoBehaviour, IDorvoRixMessageHandler, IDorvoRix
             m_DRANOFENConnector.Detect(1);
         }
 
-        // The ack is sent even for an empty or unknown club name is not the case: an empty name
-        // returns above with no ack.
+        // An unknown club name still gets the ack; an empty one returned above without it.
         DRANOFENAck message = new DRANOFENAck("PlayerData", "Ok");
         string serializedJson = JsonConvert.SerializeObject(message);
 

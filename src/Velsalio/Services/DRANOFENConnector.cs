@@ -177,7 +177,7 @@ namespace Velsalio.Services
         public void SetSpinMode(int mode)
         {
             Detect(0);
-            m_bSpinAdvancedMode = (mode == 1);
+            m_bSpinAdvancedMode = (mode == SpinMode.advanced);
             Detect(1);
         }
 
